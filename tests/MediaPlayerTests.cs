@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Threading;
+using Declarations;
+using Declarations.Events;
+using Declarations.Media;
+using Declarations.Players;
+using Implementation;
+using Xunit;
+
+namespace PlayoutHDMI.Tests {
+    // Plays a short WAV through the library as MainWindow does, with libvlc's dummy outputs.
+    public class MediaPlayerTests : IDisposable {
+        private const int WavMilliseconds = 1500;
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        private readonly string wavFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+        private readonly IMediaPlayerFactory factory = new MediaPlayerFactory(new[] { "--ignore-config", "--aout=dummy", "--vout=dummy" }, false, false);
+        private readonly IVideoPlayer player;
+
+        public MediaPlayerTests() {
+            WriteWav(wavFile, WavMilliseconds);
+            player = factory.CreatePlayer<IVideoPlayer>();
+        }
+
+        public void Dispose() {
+            player.Dispose();
+            File.Delete(wavFile);
+        }
+
+        // A mono 16-bit PCM sine tone at 8 kHz.
+        private static void WriteWav(string path, int milliseconds) {
+            int samples = 8000 * milliseconds / 1000;
+            using(var writer = new BinaryWriter(File.Create(path))) {
+                writer.Write(new[] { 'R', 'I', 'F', 'F' });
+                writer.Write(36 + samples * 2);
+                writer.Write(new[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)1);
+                writer.Write(8000);
+                writer.Write(16000);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write(new[] { 'd', 'a', 't', 'a' });
+                writer.Write(samples * 2);
+                for(int i = 0; i < samples; i++) {
+                    writer.Write((short)(Math.Sin(i * 2 * Math.PI * 440 / 8000) * 8000));
+                }
+            }
+        }
+
+        private static ManualResetEventSlim Signal(Action<EventHandler> subscribe) {
+            var signal = new ManualResetEventSlim();
+            subscribe((s, e) => signal.Set());
+            return signal;
+        }
+
+        [Fact]
+        public void FilePlaysToItsEnd() {
+            var playing = Signal(h => player.Events.PlayerPlaying += h);
+            var ended = Signal(h => player.Events.MediaEnded += h);
+            var timeChanged = new ManualResetEventSlim();
+            player.Events.TimeChanged += (s, e) => timeChanged.Set();
+            var media = factory.CreateMedia<IMediaFromFile>(wavFile);
+            player.Open(media);
+            player.Play();
+
+            Assert.True(playing.Wait(Timeout));
+            Assert.True(timeChanged.Wait(Timeout));
+            Assert.True(ended.Wait(Timeout));
+            Assert.InRange(media.Duration, WavMilliseconds - 100, WavMilliseconds + 100);
+            media.Dispose();
+        }
+
+        [Fact]
+        public void PauseFromPlayingHandlerAndStopRaiseTheirEvents() {
+            // MainWindow pauses a cued clip from inside its PlayerPlaying handler.
+            player.Events.PlayerPlaying += (s, e) => player.Pause();
+            var paused = Signal(h => player.Events.PlayerPaused += h);
+            var stopped = Signal(h => player.Events.PlayerStopped += h);
+            player.Open(factory.CreateMedia<IMediaFromFile>(wavFile));
+            player.Play();
+
+            Assert.True(paused.Wait(Timeout));
+            Assert.True(player.IsSeekable);
+            player.Stop();
+            Assert.True(stopped.Wait(Timeout));
+        }
+
+        [Fact]
+        public void MissingFileRaisesError() {
+            var error = Signal(h => player.Events.PlayerEncounteredError += h);
+            player.Open(factory.CreateMedia<IMediaFromFile>(wavFile + ".missing"));
+            player.Play();
+
+            Assert.True(error.Wait(Timeout));
+        }
+
+        [Fact]
+        public void StreamUrlPlays() {
+            var ended = Signal(h => player.Events.MediaEnded += h);
+            player.Open(factory.CreateMedia<IMedia>(new Uri(wavFile).AbsoluteUri));
+            player.Play();
+
+            Assert.True(ended.Wait(Timeout));
+        }
+
+        [Fact]
+        public void SetEqualizerTakesOnlyTheLibrarysPlayers() {
+            IAudioPlayer audioPlayer = factory.CreatePlayer<IAudioPlayer>();
+            audioPlayer.SetEqualizer(new Equalizer());
+            player.SetEqualizer(new Equalizer());
+            audioPlayer.Dispose();
+
+            Assert.Throws<InvalidOperationException>(() => ((IAudioPlayer)null).SetEqualizer(new Equalizer()));
+            Assert.Throws<InvalidOperationException>(() => new ForeignPlayer().SetEqualizer(new Equalizer()));
+        }
+
+        // An IAudioPlayer that is not the library's own.
+        private class ForeignPlayer : IAudioPlayer {
+            public int Volume { get; set; }
+            public bool Mute { get; set; }
+            public long Time { get { return 0; } }
+            public bool IsSeekable { get { return false; } }
+            public IMediaPlayerEvents Events { get { return null; } }
+            public void Open(IMedia media) { }
+            public void Play() { }
+            public void Pause() { }
+            public void Stop() { }
+            public void Dispose() { }
+        }
+    }
+}
