@@ -53,7 +53,7 @@ namespace PlayoutHDMI
 			if (win.ShowDialog() == true)
 			{
 				// A duration of 0 means no override was set.
-				PlaylistItem item = new PlaylistItem("URL", win._duration, win._directURL);
+				PlaylistItem item = new PlaylistItem("URL", win._directURL, win._duration);
 				return item;
 			}
 			else
