@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Declarations;
 using Declarations.Events;
@@ -14,7 +15,7 @@ namespace PlayoutHDMI.Tests {
         private const int WavMilliseconds = 1500;
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
         private readonly string wavFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
-        private readonly IMediaPlayerFactory factory = new MediaPlayerFactory(new[] { "--ignore-config", "--aout=dummy", "--vout=dummy" }, false, false);
+        private readonly IMediaPlayerFactory factory = new MediaPlayerFactory(new[] { "--ignore-config", "--aout=dummy", "--vout=dummy", "--image-duration=10" }, false, false);
         private readonly IVideoPlayer player;
 
         public MediaPlayerTests() {
@@ -45,6 +46,25 @@ namespace PlayoutHDMI.Tests {
                 writer.Write(samples * 2);
                 for(int i = 0; i < samples; i++) {
                     writer.Write((short)(Math.Sin(i * 2 * Math.PI * 440 / 8000) * 8000));
+                }
+            }
+        }
+
+        // A 16 x 16 picture, 24 bits a pixel.
+        private static void WriteBmp(string path) {
+            using(var writer = new BinaryWriter(File.Create(path))) {
+                writer.Write(new[] { 'B', 'M' });
+                writer.Write(54 + 16 * 16 * 3);
+                writer.Write(0);
+                writer.Write(54);
+                writer.Write(40);
+                writer.Write(16);
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)24);
+                writer.Write(new byte[24]);
+                for(int i = 0; i < 16 * 16; i++) {
+                    writer.Write(new byte[] { 200, (byte)(i % 16 * 16), (byte)(i / 16 * 16) });
                 }
             }
         }
@@ -103,6 +123,27 @@ namespace PlayoutHDMI.Tests {
             player.Play();
 
             Assert.True(ended.Wait(Timeout));
+        }
+
+        [Fact]
+        public void SnapshotOfAPictureIsAPngFile() {
+            string pictureFile = Path.ChangeExtension(wavFile, ".bmp");
+            string snapshotFile = Path.ChangeExtension(wavFile, ".png");
+            WriteBmp(pictureFile);
+            var playing = Signal(h => player.Events.PlayerPlaying += h);
+            player.Open(factory.CreateMedia<IMediaFromFile>(pictureFile));
+            player.Play();
+            Assert.True(playing.Wait(Timeout));
+
+            // The picture reaches the video output a little after playback starts.
+            DateTime deadline = DateTime.Now + Timeout;
+            while(!player.TakeSnapshot(snapshotFile, 0, 0) && DateTime.Now < deadline) {
+                Thread.Sleep(100);
+            }
+            player.Stop();
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(snapshotFile).Take(4));
+            File.Delete(pictureFile);
+            File.Delete(snapshotFile);
         }
 
         [Fact]

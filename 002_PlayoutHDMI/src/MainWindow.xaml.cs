@@ -216,6 +216,7 @@ namespace PlayoutHDMI {
 
             // With StaysOpen false, the hint closes on the next click outside it.
             if(Playlists.Count == 0) {
+                myPopupText.Text = PlayoutHDMI.Properties.Resources.String_Addaplaylist;
                 PopupAddPlaylist.IsOpen = true;
                 PopupAddPlaylist.StaysOpen = false;
             }
@@ -1172,6 +1173,11 @@ namespace PlayoutHDMI {
             // Player events arrive off the UI thread, so UI work is marshalled to the dispatcher.
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 CheckCurrentClipDuration();
+                // A file clip showing on the output gets a thumbnail once, 128 pixels wide.
+                if(videoPlayer != null && activeClip != null && !activeClip.IsStream && !File.Exists(activeClip.ThumbnailFileName) && videoPlayer.TakeSnapshot(activeClip.ThumbnailFileName, 128, 0)) {
+                    activeClip.RefreshThumbnail();
+                    UpdateCurrentClipInfo();
+                }
                 UpdateStatus();
             }), DispatcherPriority.Render);
         }

@@ -91,6 +91,11 @@ namespace PlayoutHDMI {
             }
         }
 
+        // Tells the lists that the thumbnail file has been written.
+        public void RefreshThumbnail() {
+            OnPropertyChanged("Thumbnail");
+        }
+
         // Tenths of a second as hours, minutes, seconds and tenths: 36015 gives 01:00:01.5.
         public static string FormatDuration(int tenths) {
             tenths = Math.Max(0, tenths);

@@ -49,5 +49,13 @@ namespace Declarations.Players
         bool MouseInputEnabled { set; }
 
         #endregion
+
+        #region Public Methods and Operators
+
+        // Saves the picture shown now as a PNG file. A width or height of 0 keeps the aspect
+        // ratio; both 0 keep the video's size. False when there is no picture to save.
+        bool TakeSnapshot(string fileName, uint width, uint height);
+
+        #endregion
     }
 }

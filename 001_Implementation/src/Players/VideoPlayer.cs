@@ -49,5 +49,14 @@ namespace Implementation.Players
         }
 
         #endregion
+
+        #region Public Methods and Operators
+
+        public bool TakeSnapshot(string fileName, uint width, uint height)
+        {
+            return Player.TakeSnapshot(0, fileName, width, height);
+        }
+
+        #endregion
     }
 }
