@@ -103,7 +103,9 @@ namespace PlayoutHDMI.Tests {
 
             Assert.True(paused.Wait(Timeout));
             Assert.True(player.IsSeekable);
+            // Output_Off disposes the player right after Stop(); the PlayerStopped still arrives.
             player.Stop();
+            player.Dispose();
             Assert.True(stopped.Wait(Timeout));
         }
 

@@ -90,7 +90,6 @@ namespace Implementation.Players
 
         public void Dispose()
         {
-            // Events still queued are dropped once the player is gone.
             events.Detach();
             Player.Dispose();
         }

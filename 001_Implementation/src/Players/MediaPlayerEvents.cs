@@ -19,8 +19,6 @@ namespace Implementation.Players
 
         private readonly object sender;
 
-        private volatile bool isDetached;
-
         private Task queue = Task.FromResult(0);
 
         #endregion
@@ -59,9 +57,10 @@ namespace Implementation.Players
 
         #region Methods
 
+        // No more events come from libvlc. Those already queued are still raised, such as the
+        // PlayerStopped of a Stop() just before.
         internal void Detach()
         {
-            isDetached = true;
             mediaPlayer.TimeChanged -= OnTimeChanged;
             mediaPlayer.EndReached -= OnEndReached;
             mediaPlayer.EncounteredError -= OnEncounteredError;
@@ -80,15 +79,7 @@ namespace Implementation.Players
         {
             lock (queueLock)
             {
-                queue = queue.ContinueWith(
-                    previous =>
-                        {
-                            if (!isDetached)
-                            {
-                                raise();
-                            }
-                        },
-                    TaskScheduler.Default);
+                queue = queue.ContinueWith(previous => raise(), TaskScheduler.Default);
             }
         }
 
