@@ -79,6 +79,7 @@ namespace PlayoutHDMI.Tests {
         public void FilePlaysToItsEnd() {
             var playing = Signal(h => player.Events.PlayerPlaying += h);
             var ended = Signal(h => player.Events.MediaEnded += h);
+            var stopped = Signal(h => player.Events.PlayerStopped += h);
             var timeChanged = new ManualResetEventSlim();
             player.Events.TimeChanged += (s, e) => timeChanged.Set();
             var media = factory.CreateMedia<IMediaFromFile>(wavFile);
@@ -89,6 +90,10 @@ namespace PlayoutHDMI.Tests {
             Assert.True(timeChanged.Wait(Timeout));
             Assert.True(ended.Wait(Timeout));
             Assert.InRange(media.Duration, WavMilliseconds - 100, WavMilliseconds + 100);
+            // libvlc stops by itself after the end; MainWindow must not take that for a Stop().
+            Assert.False(stopped.Wait(TimeSpan.FromSeconds(1)));
+            player.Stop();
+            Assert.True(stopped.Wait(Timeout));
             media.Dispose();
         }
 

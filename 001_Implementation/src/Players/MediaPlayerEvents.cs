@@ -105,7 +105,12 @@ namespace Implementation.Players
 
         private void OnStopped(object s, EventArgs e)
         {
-            Raise(() => PlayerStopped);
+            // libvlc also stops by itself after an end or an error, leaving the state Ended; only
+            // a Stop() leaves it Stopped, and only that is passed on.
+            if (mediaPlayer.State == VLCState.Stopped)
+            {
+                Raise(() => PlayerStopped);
+            }
         }
 
         private void OnTimeChanged(object s, MediaPlayerTimeChangedEventArgs e)
