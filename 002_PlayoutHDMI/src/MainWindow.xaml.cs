@@ -1173,11 +1173,6 @@ namespace PlayoutHDMI {
             // Player events arrive off the UI thread, so UI work is marshalled to the dispatcher.
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 CheckCurrentClipDuration();
-                // A file clip showing on the output gets a thumbnail once, 128 pixels wide.
-                if(videoPlayer != null && activeClip != null && !activeClip.IsStream && !File.Exists(activeClip.ThumbnailFileName) && videoPlayer.TakeSnapshot(activeClip.ThumbnailFileName, 128, 0)) {
-                    activeClip.RefreshThumbnail();
-                    UpdateCurrentClipInfo();
-                }
                 UpdateStatus();
             }), DispatcherPriority.Render);
         }
@@ -1206,6 +1201,11 @@ namespace PlayoutHDMI {
             }
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 CheckCurrentClipDuration();
+                // A file clip showing on the output gets a thumbnail once, 128 pixels wide.
+                if(videoPlayer != null && activeClip != null && !activeClip.IsStream && !File.Exists(activeClip.ThumbnailFileName) && videoPlayer.TakeSnapshot(activeClip.ThumbnailFileName, 128, 0)) {
+                    activeClip.RefreshThumbnail();
+                    UpdateCurrentClipInfo();
+                }
                 UpdateCurrentPlayTime();
             }), DispatcherPriority.Render);
         }
@@ -1238,9 +1238,9 @@ namespace PlayoutHDMI {
             UpdateCurrentPlayTime();
             if(videoPlayer != null && activeClip != null && activeClip.IsStream) {
                 this.videoPlayer.Volume = activeClip.Volume;
-                // A stream has no natural end here. It advances once the elapsed time reaches the
-                // clip's Duration.
-                if(this.activePlaylist.CurrentClipPosition >= activeClip.Duration) {
+                // A stream with a Duration advances once the elapsed time reaches it. One without
+                // (Duration 0) plays until it ends by itself.
+                if(activeClip.Duration > 0 && this.activePlaylist.CurrentClipPosition >= activeClip.Duration) {
                     Playback_Next(true);
                 }
             }
