@@ -247,6 +247,12 @@ namespace PlayoutHDMI {
                     UpdateClipNameCache(playlist);
                 }
             } catch {
+                // A file that can't be loaded is kept as Playlists.xml.bak, so the next save
+                // doesn't overwrite the only copy.
+                try {
+                    File.Copy(this.PlaylistDatabaseFileName, this.PlaylistDatabaseFileName + ".bak", true);
+                } catch {
+                }
             }
         }
 
@@ -1308,7 +1314,7 @@ namespace PlayoutHDMI {
         }
 
         private void Playback_PlayPause() {
-            if(!isOutputActive) {
+            if(!isOutputActive || activePlaylist == null) {
                 return;
             }
 
@@ -1657,6 +1663,9 @@ namespace PlayoutHDMI {
                         // mono.
                         if(Message.StartsWith("@audiobargraph_v audiobargraph_v-i_values")) {
                             Dispatcher.BeginInvoke(new System.Action(() => {
+                                // Levels still queued when the output is switched off are dropped.
+                                if(videoPlayer == null)
+                                    return;
                                 double valueLeft = 0.0;
                                 double valueRight = 0.0;
                                 if(Message.Length >= 50) {
@@ -1680,6 +1689,9 @@ namespace PlayoutHDMI {
                 }
                 // Listening resumes for the next connection once the current one closes, so a
                 // player restart can reconnect.
+                tcpListenerAudioBargraph.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), null);
+            } catch(IOException) {
+                // A reset connection ends like a closed one, so listening resumes too.
                 tcpListenerAudioBargraph.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), null);
             } catch {
             }
